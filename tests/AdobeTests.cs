@@ -14,11 +14,8 @@ public class AdobeTests
     {
         Log.Start(Path.GetTempFileName(), "test", new Options());
         var folder = Path.Combine(Path.GetTempPath(), "enable-test-" + Guid.NewGuid().ToString("N"));
-        // A PowerShell that answers with its arguments and its own exit code, where Mono looks
-        // for it and where it runs it (see SetupTests.InstallsAndTurnsOn).
-        SetupRun.Write(Path.Combine(folder, "WindowsPowerShell", "v1.0", "powershell.exe"), "#!/bin/sh\nprintf '%s' \"$*\"\nexit 3\n");
-        File.Copy(Path.Combine(folder, "WindowsPowerShell", "v1.0", "powershell.exe"), Path.Combine(folder, @"WindowsPowerShell\v1.0\powershell.exe"));
-        Process.Start("chmod", "+x \"" + folder + "/WindowsPowerShell/v1.0/powershell.exe\" \"" + folder + @"/WindowsPowerShell\v1.0\powershell.exe" + "\"").WaitForExit();
+        // A PowerShell that answers with its arguments and its own exit code.
+        SetupRun.WritePowerShell(folder, "#!/bin/sh\nprintf '%s' \"$*\"\nexit 3\n");
         var workingFolder = Environment.CurrentDirectory;
         Environment.SetEnvironmentVariable("ProgramW6432", folder);
         Environment.CurrentDirectory = folder;

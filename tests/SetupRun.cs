@@ -35,6 +35,17 @@ internal sealed class SetupRun : IDisposable
         File.WriteAllText(path, text);
     }
 
+    // A Windows PowerShell stand-in in this working folder: Mono looks for the relative Windows path
+    // under its own name, then runs it with its backslashes made slashes.
+    public static void WritePowerShell(string folder, string script)
+    {
+        foreach (var path in new[] { Path.Combine(folder, "WindowsPowerShell", "v1.0", "powershell.exe"), Path.Combine(folder, @"WindowsPowerShell\v1.0\powershell.exe") })
+        {
+            Write(path, script);
+            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+        }
+    }
+
     // An executable whose file version is 25.3, as After Effects 2025's.
     public static void WriteAfterEffects(string path)
     {

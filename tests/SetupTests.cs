@@ -74,17 +74,13 @@ public class SetupTests
     }
 
     // Without --dry-run: the stand-in package through msi.dll's stand-in, and the turn-on through
-    // Windows PowerShell's, in the working folder: Mono looks for the relative Windows path under
-    // its own name, then runs it with its backslashes made slashes.
+    // Windows PowerShell's.
     [Fact]
     public void InstallsAndTurnsOn()
     {
         using (var run = new SetupRun())
         {
-            var powershell = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "powershell");
-            Directory.CreateDirectory(Path.Combine(run.Folder, "WindowsPowerShell", "v1.0"));
-            File.Copy(powershell, Path.Combine(run.Folder, "WindowsPowerShell", "v1.0", "powershell.exe"));
-            File.Copy(powershell, Path.Combine(run.Folder, @"WindowsPowerShell\v1.0\powershell.exe"));
+            SetupRun.WritePowerShell(run.Folder, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "powershell")));
             run.Start("--dev");
 
             run.Send("{\"type\":\"install\"}");
