@@ -86,7 +86,7 @@ internal sealed class SetupForm : Form
             case "enable":
                 var ids = message.Ids ?? new string[0];
                 var result = dryRun != null ? await dryRun.Enable(ids) : await Task.Run(() => AdobeHosts.Enable(ids));
-                if (result.Code == 0) Post(new { type = "step", step = SetupSteps.Enable });
+                if (result.Code == 0) PostStep(SetupSteps.Enable);
                 Post(new { type = "enabled", code = result.Code, text = result.Text });
                 break;
             case "close":
@@ -104,7 +104,7 @@ internal sealed class SetupForm : Form
     private async Task Install()
     {
         var fraction = new Progress<double>(value => Post(new { type = "progress", fraction = value }));
-        var step = new Progress<string>(name => Post(new { type = "step", step = name }));
+        var step = new Progress<string>(PostStep);
         int code;
         string error;
         if (dryRun != null)
@@ -127,10 +127,15 @@ internal sealed class SetupForm : Form
         {
             foreach (var name in SetupSteps.Msi)
             {
-                Post(new { type = "step", step = name });
+                PostStep(name);
             }
         }
         Post(new { type = "installed", code, error });
+    }
+
+    private void PostStep(string name)
+    {
+        Post(new { type = "step", step = name });
     }
 
     private void Post(object message)

@@ -147,7 +147,7 @@ uint32_t MsiInstallProductW(const wchar *package, const wchar *commandLine)
 {
     static const wchar none[1];
     char *path = to_utf8(package), *arguments = to_utf8(commandLine ? commandLine : none);
-    char line[4096], code[64];
+    char line[4096], code[64] = "";
     int result = 0, value;
     FILE *file = fopen(path, "r");
     snprintf(line, sizeof line, "installing %s %s", path, arguments);
@@ -157,6 +157,7 @@ uint32_t MsiInstallProductW(const wchar *package, const wchar *commandLine)
         line[strcspn(line, "\r\n")] = 0;
         char *text = strchr(line, ' ');
         text = text ? text + 1 : line + strlen(line);
+        if (sscanf(line, "ProductCode %63s", code) == 1) continue;
         if (sscanf(line, "exit %d", &value) == 1) result = value;
         else if (sscanf(line, "wait %d", &value) == 1) usleep(value * 1000);
         else for (uint32_t kind = 0; kind < sizeof Kinds / sizeof *Kinds; kind++) {
@@ -170,7 +171,7 @@ uint32_t MsiInstallProductW(const wchar *package, const wchar *commandLine)
         }
     }
     fclose(file);
-    if ((result == 0 || result == 3010) && product_code(path, code, sizeof code) && code[0] && installedCount < 64)
+    if ((result == 0 || result == 3010) && code[0] && installedCount < 64)
         strcpy(installed[installedCount++], code);
     snprintf(line, sizeof line, "exit code %d", result);
     log_line(line);
