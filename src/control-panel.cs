@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Panel = System.Windows.Forms.Panel;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace PreviewMonitorSetup
 {
@@ -45,9 +41,9 @@ namespace PreviewMonitorSetup
         public static string EnableScript { get { return Path.Combine(ProgramFiles, "PreviewMonitor", "enable-in-premiere.ps1"); } }
         static string PrmPath { get { return Path.Combine(ProgramFiles, @"Adobe\Common\Plug-ins\7.0\MediaCore\PremiereLive.prm"); } }
 
-        static readonly System.Text.RegularExpressions.Regex PremiereFolder = new System.Text.RegularExpressions.Regex(@"^Adobe Premiere Pro (\d{4})$");
-        static readonly System.Text.RegularExpressions.Regex AfterEffectsFolder = new System.Text.RegularExpressions.Regex(@"^Adobe After Effects (\d{4})$");
-        static readonly System.Text.RegularExpressions.Regex HostId = new System.Text.RegularExpressions.Regex(@"^(pr|ae):\d{2}\.\d{1,2}$");
+        static readonly Regex PremiereFolder = new Regex(@"^Adobe Premiere Pro (\d{4})$");
+        static readonly Regex AfterEffectsFolder = new Regex(@"^Adobe After Effects (\d{4})$");
+        static readonly Regex HostId = new Regex(@"^(pr|ae):\d{2}\.\d{1,2}$");
 
         public static bool IsId(string s) { return s != null && HostId.IsMatch(s); }
 
@@ -127,9 +123,9 @@ namespace PreviewMonitorSetup
 
         // The active plugin ids follow the ActivePluginIDs key in a prop.list, which is
         // self-closing when empty.
-        static readonly System.Text.RegularExpressions.Regex ActivePlugins = new System.Text.RegularExpressions.Regex(
+        static readonly Regex ActivePlugins = new Regex(
             @"<key>ActivePluginIDs</key>\s*(<prop\.list\s*/>|<prop\.list>(.*?)</prop\.list>)",
-            System.Text.RegularExpressions.RegexOptions.Singleline);
+            RegexOptions.Singleline);
 
         // The control surface counts as on only when it is listed under ActivePluginIDs.
         static bool PremiereIsOn(string version)
@@ -406,11 +402,11 @@ namespace PreviewMonitorSetup
         {
             get { return !appsOpen ? new RunningApp[0] : new[] { new RunningApp { Name = "Adobe Premiere Pro", ExePath = Hosts.FirstOrDefault(h => h.App == AdobeHost.Premiere)?.ExePath } }; }
         }
-        public async System.Threading.Tasks.Task CloseApps() { await System.Threading.Tasks.Task.Delay(1500); appsOpen = false; }
+        public async Task CloseApps() { await Task.Delay(1500); appsOpen = false; }
         public string LastError { get; private set; }
 
         // The first attempt fails at 60%, so the panel's retry path is exercised.
-        public async System.Threading.Tasks.Task<int> Install(IProgress<double> fraction, IProgress<string> step)
+        public async Task<int> Install(IProgress<double> fraction, IProgress<string> step)
         {
             // Only the first call fails; every later call runs to 100%.
             bool fail = attempts++ == 0;
@@ -419,7 +415,7 @@ namespace PreviewMonitorSetup
             // 60% before returning.
             for (int i = 1; i <= 40; i++)
             {
-                await System.Threading.Tasks.Task.Delay(100);
+                await Task.Delay(100);
                 fraction.Report(i / 40.0);
                 if (i == 10) step.Report("plugin");
                 if (i == 16) step.Report("controlSurface");
@@ -432,9 +428,9 @@ namespace PreviewMonitorSetup
 
         // Only hosts that have been opened once count as turned on; the others are reported
         // as having nothing to change.
-        public async System.Threading.Tasks.Task<EnableResult> Enable(IEnumerable<string> ids)
+        public async Task<EnableResult> Enable(IEnumerable<string> ids)
         {
-            await System.Threading.Tasks.Task.Delay(600);
+            await Task.Delay(600);
             var chosen = Hosts.Where(h => ids.Contains(h.Id)).ToList();
             var ready = chosen.Where(r => r.Ready).Select(r => r.Name).ToList();
             var skipped = chosen.Where(r => !r.Ready).Select(r => r.Name).ToList();
