@@ -390,7 +390,6 @@ namespace PreviewMonitorSetup
         /// The host list is found once, when the object is built, and not refreshed.
         /// </summary>
         public List<AdobeHost> Hosts { get; } = AdobeHosts.Find();
-        public DryRun() { }
 
         int attempts;
         /// <summary>
@@ -417,13 +416,13 @@ namespace PreviewMonitorSetup
             {
                 await Task.Delay(100);
                 fraction.Report(i / 40.0);
-                if (i == 10) step.Report("plugin");
-                if (i == 16) step.Report("controlSurface");
+                if (i == 10) step.Report(SetupSteps.Plugin);
+                if (i == 16) step.Report(SetupSteps.ControlSurface);
                 // 1603 is returned as the exit code, mirroring an installer failure.
                 if (fail && i == 24) { LastError = "Error 1603. A fatal error occurred during installation. (dry run)"; return 1603; }
-                if (i == 30) step.Report("firewall");
+                if (i == 30) step.Report(SetupSteps.Firewall);
             }
-            return 0;
+            return MsiEngine.Success;
         }
 
         // Only hosts that have been opened once count as turned on; the others are reported
